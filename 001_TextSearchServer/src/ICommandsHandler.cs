@@ -1,0 +1,5 @@
+namespace TextSearch.Server {
+    interface ICommandsHandler {
+        void RegisterCommand(string commandName);
+    }
+}

@@ -1,0 +1,7 @@
+using Welletec.Pilot.DataClasses;
+
+namespace TextSearch.Server {
+    interface ISearchResultListener {
+        void OnResult(DSearchResult result);
+    }
+}

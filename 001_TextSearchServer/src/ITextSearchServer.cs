@@ -1,0 +1,5 @@
+namespace TextSearch.Server {
+    public interface ITextSearchServer {
+        void IndexDatabase();
+    }
+}
