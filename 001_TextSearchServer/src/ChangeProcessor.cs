@@ -43,14 +43,14 @@ namespace TextSearch.Server
         }
 
         /// <summary>
-        /// Throws ArgumentOutOfRangeException for any change type other than Added, Edited or
+        /// Throws ArgumentOutOfRangeException for any change type other than Created, Updated or
         /// Deleted.
         /// </summary>
         public void Process(ChangeType changeType, DObject document)
         {
             switch (changeType)
             {
-                case ChangeType.Added:
+                case ChangeType.Created:
                     var modelAdd = CreateModel(document);
                     if (modelAdd == null)
                     {
@@ -61,7 +61,7 @@ namespace TextSearch.Server
                     // path must still exist when the job runs.
                     BackgroundJob.Enqueue<ISearchIndexJobRunner>(x => x.AddSearchIndexDocument(modelAdd));
                     break;
-                case ChangeType.Edited:
+                case ChangeType.Updated:
                     var modelEdit = CreateModel(document);
                     if (modelEdit == null)
                     {

@@ -1,4 +1,4 @@
-using Welletec.Pilot.DataClasses;
+using Ascon.Pilot.DataClasses;
 
 namespace TextSearch.Server {
     interface ISearchResultListener {

@@ -1,4 +1,4 @@
-using Welletec.Pilot.DataClasses;
+using Ascon.Pilot.DataClasses;
 using System;
 using System.Collections.Generic;
 using TextSearch.Server.Abstractions;
@@ -12,9 +12,9 @@ namespace TextSearch.Server.HangfireCustomization
         private const string HANGFIRE_SEARCH_INDEX_JOBS_QUEUE = "default";
 
         private Dictionary<ChangeType, string> _operations = new Dictionary<ChangeType, string> {
-            { ChangeType.Added, nameof(ISearchIndexJobRunner.AddSearchIndexDocument) },
-            { ChangeType.Modified, nameof(ISearchIndexJobRunner.UpdateSearchIndexDocument) },
-            { ChangeType.Removed, nameof(ISearchIndexJobRunner.DeleteSearchIndexDocument) }
+            { ChangeType.Created, nameof(ISearchIndexJobRunner.AddSearchIndexDocument) },
+            { ChangeType.Updated, nameof(ISearchIndexJobRunner.UpdateSearchIndexDocument) },
+            { ChangeType.Deleted, nameof(ISearchIndexJobRunner.DeleteSearchIndexDocument) }
         };
 
         public void ResetTracker() {

@@ -1,4 +1,4 @@
-using Welletec.Pilot.DataClasses;
+using Ascon.Pilot.DataClasses;
 using log4net;
 using System;
 using TextSearch.Process;
@@ -24,11 +24,11 @@ namespace TextSearch.Server.HangfireCustomization
                 bool ok = _searchIndex.AddDocument(document);
 
                 if (!ok) {
-                    HandleError(document.FileId, ChangeType.Added);
+                    HandleError(document.FileId, ChangeType.Created);
                 }
             }
             catch (Exception ex) {
-                HandleError(document.FileId, ChangeType.Added, ex);
+                HandleError(document.FileId, ChangeType.Created, ex);
             }
         }
 
@@ -37,11 +37,11 @@ namespace TextSearch.Server.HangfireCustomization
                 bool ok = _searchIndex.UpdateDocument(document);
 
                 if (!ok) {
-                    HandleError(document.FileId, ChangeType.Modified);
+                    HandleError(document.FileId, ChangeType.Updated);
                 }
             }
             catch (Exception ex) {
-                HandleError(document.FileId, ChangeType.Modified, ex);
+                HandleError(document.FileId, ChangeType.Updated, ex);
             }
         }
 
@@ -50,11 +50,11 @@ namespace TextSearch.Server.HangfireCustomization
                 bool ok = _searchIndex.DeleteDocument(document);
 
                 if (!ok) {
-                    HandleError(document.FileId, ChangeType.Removed);
+                    HandleError(document.FileId, ChangeType.Deleted);
                 }
             }
             catch (Exception ex) {
-                HandleError(document.FileId, ChangeType.Removed, ex);
+                HandleError(document.FileId, ChangeType.Deleted, ex);
             }
         }
 

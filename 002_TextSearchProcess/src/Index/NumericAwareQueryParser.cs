@@ -18,7 +18,7 @@ namespace TextSearch.Process.Index
         public const string NUMERIC_PREFIX_INT_64 = "&#64;";
         public const string NUMERIC_PREFIX_DOUBLE = "&#d;";
 
-        public NumericAwareQueryParser(LuceneVersion matchVersion, string field, Analyzer analyzer) : base(matchVersion, field, analyzer)
+        public NumericAwareQueryParser(LuceneVersion matchVersion, string field, Lucene.Net.Analysis.Analyzer analyzer) : base(matchVersion, field, analyzer)
         {
             // A leading wildcard lets a term such as *report match, at the cost of scanning every
             // term of the field.

@@ -37,6 +37,11 @@ namespace Pilot.Connection.Remote
             _commandByNameListeners[commandName] = callback;
         }
 
+        public void RegisterCommandHandler<T>(T handler)
+        {
+            _commandListeners[typeof(T)] = (CommandRequestedDelegate)(object)handler;
+        }
+
         /// <summary>
         /// Type-keyed listeners get every command; a matching named listener then gets it as well.
         /// </summary>

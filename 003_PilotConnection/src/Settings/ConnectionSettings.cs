@@ -11,9 +11,9 @@ namespace Pilot.Connection.Settings
     {
         public ConnectionSettings()
         {
-            ConnectionParams = new ConnectionParams();
+            ConnectionParams = new ServerConnectionParams();
         }
-        public ConnectionParams ConnectionParams { get; set; }
+        public ServerConnectionParams ConnectionParams { get; set; }
 
         /// <summary>
         /// 0 means no update script has run yet.
