@@ -55,6 +55,8 @@ namespace TextSearch.Process.Index
 
         public void Init(string indexDirectory, bool fixIndex=false)
         {
+            // A token of an earlier Init belongs to the writer it replaced.
+            _reopenToken = 0;
             _analyzer = CreateAnalyzer();
             // No lock file is taken, so only one instance may open a given directory at a time.
             _index = FSDirectory.Open(new DirectoryInfo(indexDirectory), NoLockFactory.GetNoLockFactory());
