@@ -195,7 +195,9 @@ namespace Ascon.Pilot.Server.Api
                 {
                     if (message["id"] == null)
                     {
-                        _notifications = _notifications.ContinueWith(_ => Notify((string)message["method"], (JArray)message["args"]));
+                        var method = (string)message["method"];
+                        var args = (JArray)message["args"];
+                        _notifications = _notifications.ContinueWith(_ => Notify(method, args));
                     }
                     else if (_calls.TryRemove((long)message["id"], out var call))
                     {
