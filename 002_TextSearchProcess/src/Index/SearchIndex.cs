@@ -55,7 +55,11 @@ namespace TextSearch.Process.Index
 
         public void Init(string indexDirectory, bool fixIndex=false)
         {
-            // A token of an earlier Init belongs to the writer it replaced.
+            // Init runs again on each reconnection: the index opened before is closed first, so
+            // what it holds is committed and one writer alone has the directory. Its last token
+            // belongs to the writer it replaced.
+            Dispose();
+            _isDisposed = false;
             _reopenToken = 0;
             _analyzer = CreateAnalyzer();
             // No lock file is taken, so only one instance may open a given directory at a time.

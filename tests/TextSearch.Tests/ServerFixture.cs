@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
+using Ascon.Pilot.Common.DataProtection;
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json;
+using TextSearch.Server;
+using TextSearch.Server.Pipe;
+using Xunit;
+
+namespace TextSearch.Tests;
+
+/// <summary>
+/// The server as Program joins it, started once with a settings file of version 0, against a
+/// stand-in whose documents folder holds a file of each format.
+/// </summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    public static readonly Dictionary<string, string> Words = new Dictionary<string, string>
+    {
+        { ".txt", "walrus" }, { ".docx", "penguin" }, { ".doc", "narwhal" }, { ".rtf", "pelican" },
+        { ".odt", "flamingo" }, { ".pdf", "albatross" }, { ".xps", "cormorant" }
+    };
+
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid());
+    public StandIn StandIn;
+    public WebApplication App;
+    public string WebUrl;
+
+    public string ServerDirectory => Path.Combine(Folder, "server");
+
+    public async Task InitializeAsync()
+    {
+        foreach (var word in Words)
+            Documents.Write(Path.Combine(Folder, "documents"), word.Value + word.Key, "The " + word.Value + " document");
+        StandIn = new StandIn(Path.Combine(Folder, "documents"));
+
+        Directory.CreateDirectory(ServerDirectory);
+        var password = Convert.ToBase64String(ProtectedDataEx.Protect(StandIn.Password.ConvertToSecureString(), System.Security.Cryptography.DataProtectionScope.LocalMachine));
+        File.WriteAllText(Path.Combine(ServerDirectory, "ConnectionSettings.xml"), $"<ConnectionSettings><ConnectionParams><Server>{StandIn.DatabaseUrl}</Server><UserName>{StandIn.Login}</UserName><SafePassword>{password}</SafePassword></ConnectionParams></ConnectionSettings>");
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        WebUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        App = Program.Build(new[] { "--ServerDirectory", ServerDirectory, "--urls", WebUrl, "--Logging:LogLevel:Default=Warning" });
+        await App.StartAsync();
+        // The start connects by itself; a pipe --connect at the same moment would race it.
+        Eventually.True(() => Log().Contains("Success connection to database"));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await App.StopAsync();
+        StandIn.Dispose();
+    }
+
+    /// <summary>Sends one command to the server's pipe, as the administrator's client does.</summary>
+    public string Pipe(string command, params string[] args)
+    {
+        var pipeCommand = new PipeCommand { CommandName = command };
+        foreach (var pair in args.Select(a => a.Split('=', 2)))
+            pipeCommand.Args[pair[0]] = pair[1];
+        // The server makes its pipe anew after each answer; a client that came too early is reset.
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                using var pipe = new NamedPipeClientStream(".", PipeName.PIPE_NAME, PipeDirection.InOut);
+                pipe.Connect(30000);
+                var stream = new StreamString(pipe);
+                stream.SendCommand(JsonConvert.SerializeObject(pipeCommand));
+                return stream.ReadAnswer();
+            }
+            catch (IOException) when (attempt < 10)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    public string Log() => File.ReadAllText(Path.Combine(ServerDirectory, "Logs", "TextSearchServer.log"));
+
+    public void EnsureOnline()
+    {
+        if (!Pipe("--status").Contains("Online"))
+            Pipe("--connect", "url=" + StandIn.DatabaseUrl, "login=" + StandIn.Login, "password=" + StandIn.Password);
+        Eventually.True(() => Search("walrus") != null);
+    }
+
+    public List<Guid> Search(string query)
+    {
+        return JsonConvert.DeserializeAnonymousType(StandIn.Command("PilotTextSearch.Search", query), new { Found = new List<Guid>(), TotalHits = 0 }).Found;
+    }
+}
+
+[CollectionDefinition("server")]
+public class ServerCollection : ICollectionFixture<ServerFixture>
+{
+}
