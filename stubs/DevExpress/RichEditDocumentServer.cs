@@ -17,29 +17,37 @@ namespace DevExpress.XtraRichEdit
 
         public string Text { get; private set; }
 
-        /// <summary>Returns false for a format it does not read; a broken file throws.</summary>
+        /// <summary>Returns false for a format it does not read and for a file it cannot open.</summary>
         public bool LoadDocument(string fileName)
+        {
+            try
+            {
+                Text = Read(fileName);
+                return Text != null;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static string Read(string fileName)
         {
             switch (Path.GetExtension(fileName).ToLowerInvariant())
             {
                 case ".txt":
-                    Text = File.ReadAllText(fileName);
-                    return true;
+                    return File.ReadAllText(fileName);
                 case ".docx":
                     using (var document = WordprocessingDocument.Open(fileName, false))
-                        Text = string.Join(Environment.NewLine, document.MainDocumentPart.Document.Body.ChildElements.Select(e => e.InnerText));
-                    return true;
+                        return string.Join(Environment.NewLine, document.MainDocumentPart.Document.Body.ChildElements.Select(e => e.InnerText));
                 case ".rtf":
-                    Text = HtmlToText(RtfPipe.Rtf.ToHtml(File.ReadAllText(fileName)));
-                    return true;
+                    return HtmlToText(RtfPipe.Rtf.ToHtml(File.ReadAllText(fileName)));
                 case ".doc":
-                    Text = ReadWordBinary(fileName);
-                    return true;
+                    return ReadWordBinary(fileName);
                 case ".odt":
-                    Text = ReadOpenDocument(fileName);
-                    return true;
+                    return ReadOpenDocument(fileName);
                 default:
-                    return false;
+                    return null;
             }
         }
 

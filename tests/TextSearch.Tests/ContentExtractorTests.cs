@@ -30,10 +30,13 @@ public class ContentExtractorTests
     {
         var xls = Documents.Write(_folder, "sheet.xls", "not a workbook");
         var brokenPdf = Path.ChangeExtension(xls, ".pdf");
+        var brokenDocx = Path.ChangeExtension(xls, ".docx");
         File.WriteAllText(brokenPdf, "not a pdf");
+        File.WriteAllText(brokenDocx, "not a document");
 
         Assert.Null(new ContentExtractor().Parse(xls, ".xls"));
         Assert.Null(new ContentExtractor().Parse(brokenPdf, ".pdf"));
+        Assert.Null(new ContentExtractor().Parse(brokenDocx, ".docx"));
         Assert.Null(new ContentExtractor().Parse(xls, ".ods"));
     }
 }
