@@ -74,7 +74,6 @@ namespace Ascon.Pilot.DataClasses
     public class DChangeset
     {
         public Guid Identity { get; set; }
-        public List<DChange> Changes { get; set; } = new List<DChange>();
     }
 
     public class DRule
@@ -99,7 +98,6 @@ namespace Ascon.Pilot.DataClasses
 
     public interface INMetadata
     {
-        long Version { get; }
     }
 
     public class DMetadata : INMetadata

@@ -104,7 +104,7 @@ public class ConnectionTests : IDisposable
         Assert.Equal(repeated.Changes[0].New.Id, processor.Next().Item2.New.Id);
         remoteApi.GetServerApi().Change(new DChangesetData { Changes = { new DChange { New = new DObject { Id = Guid.NewGuid(), TypeId = 1, ActualFileSnapshot = { Files = { new DFile { Name = "own.pdf" } } } } } } });
         Eventually.True(() => events.GetMissedChanges().Count == 0);
-        Assert.Equal(0, processor.Changes.Count);
+        Assert.Empty(processor.Changes);
 
         _client.Disconnect();
         var missed = _standIn.Upload(Documents.Write(_folder, "missed.pdf", "missed"));
