@@ -88,6 +88,18 @@ public class SearchIndexTests : IDisposable
         Assert.Empty(Find("fresh"));
     }
 
+    [Fact]
+    public void Written_documents_are_committed_and_their_downloaded_files_removed()
+    {
+        var id = Add("committed words");
+        var path = Path.Combine(_folder, id + ".txt");
+
+        Eventually.True(() => !File.Exists(path), 20);
+        using var reopened = new SearchIndex();
+        reopened.Init(Path.Combine(_folder, "index"));
+        Assert.Equal(new[] { id }, reopened.Search("committed", Sort.RELEVANCE, 10).Found);
+    }
+
     private Guid Add(string text, int typeId = 1)
     {
         var id = Guid.NewGuid();

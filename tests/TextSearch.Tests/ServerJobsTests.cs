@@ -65,18 +65,22 @@ public class ServerJobsTests
         var fileType = _server.StandIn.Upload(Documents.Write(_server.Folder, "typed.txt", "ostrich"), "File");
         var deleted = _server.StandIn.Upload(Documents.Write(_server.Folder, "deleted.txt", "vulture"));
         _server.StandIn.Delete(deleted);
-        var unreadable = _server.StandIn.Upload(Documents.Write(_server.Folder, "sheet.xls", "heron"));
+        _server.StandIn.Upload(Documents.Write(_server.Folder, "sheet.xls", "heron"));
+        _server.StandIn.Upload(Documents.Write(_server.Folder, "data.bin", "ibis"));
         var finished = CountOf("Indexing finished");
 
         Assert.Equal("Index started", _server.Pipe("--index"));
         Eventually.True(() => CountOf("Indexing finished") > finished);
+        var summary = _server.Log().Split("Indexing finished").Last();
 
         foreach (var word in ServerFixture.Words.Values)
             Assert.Single(_server.Search(word));
         Assert.Empty(_server.Search("ostrich"));
         Assert.Empty(_server.Search("vulture"));
         Assert.Empty(_server.Search("heron"));
-        Assert.Contains("found 8 documents for indexing", _server.Log());
+        Assert.Contains("total documents processed: 9", summary);
+        Assert.Contains("failed: 1", summary);
+        Assert.Contains("lost: 0", summary);
     }
 
     [Fact]
