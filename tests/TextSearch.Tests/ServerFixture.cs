@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.IO.Pipes;
-using System.Net;
-using System.Net.Sockets;
 using Ascon.Pilot.Common.DataProtection;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json;
@@ -40,10 +38,7 @@ public sealed class ServerFixture : IAsyncLifetime
         var password = Convert.ToBase64String(ProtectedDataEx.Protect(StandIn.Password.ConvertToSecureString(), System.Security.Cryptography.DataProtectionScope.LocalMachine));
         File.WriteAllText(Path.Combine(ServerDirectory, "ConnectionSettings.xml"), $"<ConnectionSettings><ConnectionParams><Server>{StandIn.DatabaseUrl}</Server><UserName>{StandIn.Login}</UserName><SafePassword>{password}</SafePassword></ConnectionParams></ConnectionSettings>");
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        WebUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        WebUrl = StandIn.FreeUrl();
         App = Program.Build(new[] { "--ServerDirectory", ServerDirectory, "--urls", WebUrl, "--Logging:LogLevel:Default=Warning" });
         await App.StartAsync();
         // The start connects by itself; a pipe --connect at the same moment would race it.
@@ -81,6 +76,8 @@ public sealed class ServerFixture : IAsyncLifetime
     }
 
     public string Log() => File.ReadAllText(Path.Combine(ServerDirectory, "Logs", "TextSearchServer.log"));
+
+    public int CountInLog(string text) => Log().Split(text).Length - 1;
 
     public void EnsureOnline()
     {

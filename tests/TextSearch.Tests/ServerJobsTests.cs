@@ -67,10 +67,10 @@ public class ServerJobsTests
         _server.StandIn.Delete(deleted);
         _server.StandIn.Upload(Documents.Write(_server.Folder, "sheet.xls", "heron"));
         _server.StandIn.Upload(Documents.Write(_server.Folder, "data.bin", "ibis"));
-        var finished = CountOf("Indexing finished");
+        var finished = _server.CountInLog("Indexing finished");
 
         Assert.Equal("Index started", _server.Pipe("--index"));
-        Eventually.True(() => CountOf("Indexing finished") > finished);
+        Eventually.True(() => _server.CountInLog("Indexing finished") > finished);
         var summary = _server.Log().Split("Indexing finished").Last();
 
         foreach (var word in ServerFixture.Words.Values)
@@ -105,19 +105,14 @@ public class ServerJobsTests
         _server.EnsureOnline();
         var id = _server.StandIn.Upload(Documents.Write(_server.Folder, "tapir.pdf", "A tapir memo"));
         Eventually.True(() => _server.Search("tapir").Contains(id));
-        var connections = CountOf("Success connection to database");
+        var connections = _server.CountInLog("Success connection to database");
 
         _server.StandIn.Stop();
         Eventually.True(() => _server.Pipe("--status").Contains("Status: Offline"));
         _server.StandIn.Start();
 
-        Eventually.True(() => CountOf("Success connection to database") > connections);
+        Eventually.True(() => _server.CountInLog("Success connection to database") > connections);
         Assert.Contains("Status: Online", _server.Pipe("--status"));
         Assert.Equal(new[] { id }, _server.Search("tapir"));
-    }
-
-    private int CountOf(string text)
-    {
-        return _server.Log().Split(text).Length - 1;
     }
 }

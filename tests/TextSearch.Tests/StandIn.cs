@@ -18,11 +18,18 @@ public sealed class StandIn : IDisposable
     public StandIn(string documents = null)
     {
         _documents = documents;
+        Url = FreeUrl();
+        Start();
+    }
+
+    /// <summary>An http address on this machine whose port nothing listens on.</summary>
+    public static string FreeUrl()
+    {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        Start();
+        return "http://127.0.0.1:" + port;
     }
 
     public string Url { get; }

@@ -44,13 +44,13 @@ public class WebUiTests
     public void The_form_reconnects_and_answers_the_connection_as_json()
     {
         var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "serverUrl", _server.StandIn.DatabaseUrl }, { "login", "admin" }, { "password", "secret" } });
-        var connections = _server.Log().Split("Success connection").Length;
+        var connections = _server.CountInLog("Success connection");
 
         var answer = JObject.Parse(_http.PostAsync(_server.WebUrl + "/connection/set", form).Result.Content.ReadAsStringAsync().Result);
 
         Assert.Equal(_server.StandIn.DatabaseUrl, (string)answer["serverUrl"]);
         Assert.Equal("admin", (string)answer["login"]);
-        Assert.True(_server.Log().Split("Success connection").Length > connections);
+        Assert.True(_server.CountInLog("Success connection") > connections);
         Assert.Equal(answer.ToString(), JObject.Parse(_http.GetStringAsync(_server.WebUrl + "/connection").Result).ToString());
     }
 
@@ -58,10 +58,10 @@ public class WebUiTests
     public void The_button_starts_a_reindex()
     {
         _server.EnsureOnline();
-        var finished = _server.Log().Split("Indexing finished").Length;
+        var finished = _server.CountInLog("Indexing finished");
 
         Assert.Equal(HttpStatusCode.OK, _http.PostAsync(_server.WebUrl + "/reindex", null).Result.StatusCode);
-        Eventually.True(() => _server.Log().Split("Indexing finished").Length > finished);
+        Eventually.True(() => _server.CountInLog("Indexing finished") > finished);
     }
 
     [Theory]
