@@ -41,7 +41,7 @@ namespace DevExpress.XtraRichEdit
                     using (var document = WordprocessingDocument.Open(fileName, false))
                         return string.Join(Environment.NewLine, document.MainDocumentPart.Document.Body.ChildElements.Select(e => e.InnerText));
                 case ".rtf":
-                    return HtmlToText(RtfPipe.Rtf.ToHtml(File.ReadAllText(fileName)));
+                    return HtmlToText(RtfPipe.Rtf.ToHtml(WithoutInfoGroup(File.ReadAllText(fileName))));
                 case ".doc":
                     return ReadWordBinary(fileName);
                 case ".odt":
@@ -50,6 +50,13 @@ namespace DevExpress.XtraRichEdit
                     return null;
             }
         }
+
+        /// <summary>
+        /// The \info group holds no body text, and RtfPipe throws on the zero dates (\yr0) that
+        /// some writers put in it, so it is left out.
+        /// </summary>
+        private static string WithoutInfoGroup(string rtf) =>
+            Regex.Replace(rtf, @"\{\\info(?>\\[\\{}]|[^{}\\]+|\\|\{(?<open>)|\}(?<-open>))*(?(open)(?!))\}", string.Empty);
 
         private static string HtmlToText(string html)
         {

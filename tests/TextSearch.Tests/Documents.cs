@@ -27,7 +27,7 @@ public static class Documents
                 WriteWordBinary(path, text);
                 break;
             case ".rtf":
-                File.WriteAllText(path, @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}\f0\fs20 " + text + @"\par}");
+                File.WriteAllText(path, @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}{\info{\creatim\yr0\mo0\dy0\hr0\min0}{\revtim\yr0\mo0\dy0\hr0\min0}}\f0\fs20 " + text + @"\par}");
                 break;
             case ".odt":
                 WriteZip(path, "content.xml", "<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:text><text:p>" + text + "</text:p></office:text></office:body></office:document-content>");
