@@ -79,7 +79,9 @@ public class ServerJobsTests
         Assert.Empty(_server.Search("vulture"));
         Assert.Empty(_server.Search("heron"));
         Assert.Contains("total documents processed: 9", summary);
-        Assert.Contains("failed: 1", summary);
+        Assert.Contains("succeeded: 7", summary);
+        Assert.Contains("failed: 2", summary);
+        Assert.Contains("Failed to index 2 documents", summary);
         Assert.Contains("lost: 0", summary);
     }
 

@@ -63,6 +63,11 @@ namespace TextSearch.Server.HangfireCustomization
                 BackgroundJob job = filterContext.BackgroundJob;
                 
                 string jobTaskId = CreateJobTaskId(job.Job);
+
+                // A job that the runner itself marked failed stays failed.
+                if (_jobsQueueTracker.IsAlreadyProcessed(jobTaskId)) {
+                    return;
+                }
                 
                 if (filterContext.Exception == null && filterContext.ExceptionHandled == false) {
                     _jobsQueueTracker.SetDone(jobTaskId);
