@@ -70,8 +70,7 @@ public class ConnectionTests : IDisposable
     [Fact]
     public async Task A_settings_file_of_version_0_is_updated_and_its_password_still_connects()
     {
-        var password = Convert.ToBase64String(ProtectedDataEx.Protect(StandIn.Password.ConvertToSecureString(), System.Security.Cryptography.DataProtectionScope.LocalMachine));
-        File.WriteAllText(_directoryProvider.GetSettingsPath(), $"<ConnectionSettings><ConnectionParams><Server>{_standIn.DatabaseUrl}</Server><UserName>{StandIn.Login}</UserName><SafePassword>{password}</SafePassword></ConnectionParams></ConnectionSettings>");
+        var password = _standIn.WriteSettingsOfVersion0(_directoryProvider.GetSettingsPath());
 
         using var client = new Client(_connected, "settings-tests", _directoryProvider);
         await client.Connect(ServerLicense.LICENSE_CODE);

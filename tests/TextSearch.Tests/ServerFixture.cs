@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO.Pipes;
-using Ascon.Pilot.Common.DataProtection;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json;
 using TextSearch.Server;
@@ -35,8 +34,7 @@ public sealed class ServerFixture : IAsyncLifetime
         StandIn = new StandIn(Path.Combine(Folder, "documents"));
 
         Directory.CreateDirectory(ServerDirectory);
-        var password = Convert.ToBase64String(ProtectedDataEx.Protect(StandIn.Password.ConvertToSecureString(), System.Security.Cryptography.DataProtectionScope.LocalMachine));
-        File.WriteAllText(Path.Combine(ServerDirectory, "ConnectionSettings.xml"), $"<ConnectionSettings><ConnectionParams><Server>{StandIn.DatabaseUrl}</Server><UserName>{StandIn.Login}</UserName><SafePassword>{password}</SafePassword></ConnectionParams></ConnectionSettings>");
+        StandIn.WriteSettingsOfVersion0(Path.Combine(ServerDirectory, "ConnectionSettings.xml"));
 
         WebUrl = StandIn.FreeUrl();
         App = Program.Build(new[] { "--ServerDirectory", ServerDirectory, "--urls", WebUrl, "--Logging:LogLevel:Default=Warning" });

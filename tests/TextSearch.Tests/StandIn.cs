@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using Ascon.Pilot.Common.DataProtection;
 
 namespace TextSearch.Tests;
 
@@ -58,7 +59,7 @@ public sealed class StandIn : IDisposable
 
     public Guid Upload(string path, string type = null)
     {
-        var form = new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(path)), "file", Path.GetFileName(path) } };
+        var form = FileForm(path);
         if (type != null)
             form.Add(new StringContent(type), "type");
         return Guid.Parse(Send(new HttpRequestMessage(HttpMethod.Post, Url + "/documents") { Content = form }));
@@ -66,8 +67,7 @@ public sealed class StandIn : IDisposable
 
     public void Replace(Guid id, string path)
     {
-        var form = new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(path)), "file", Path.GetFileName(path) } };
-        Send(new HttpRequestMessage(HttpMethod.Put, $"{Url}/documents/{id}") { Content = form });
+        Send(new HttpRequestMessage(HttpMethod.Put, $"{Url}/documents/{id}") { Content = FileForm(path) });
     }
 
     public void Delete(Guid id) => Send(new HttpRequestMessage(HttpMethod.Delete, $"{Url}/documents/{id}"));
@@ -77,7 +77,23 @@ public sealed class StandIn : IDisposable
         return Send(new HttpRequestMessage(HttpMethod.Post, $"{Url}/commands/{name}") { Content = new StringContent(body, Encoding.UTF8) });
     }
 
+    /// <summary>
+    /// Writes a connection settings file of version 0 for this stand-in, as an older server left
+    /// it, and returns the protected password it holds.
+    /// </summary>
+    public string WriteSettingsOfVersion0(string path)
+    {
+        var password = Convert.ToBase64String(ProtectedDataEx.Protect(Password.ConvertToSecureString(), System.Security.Cryptography.DataProtectionScope.LocalMachine));
+        File.WriteAllText(path, $"<ConnectionSettings><ConnectionParams><Server>{DatabaseUrl}</Server><UserName>{Login}</UserName><SafePassword>{password}</SafePassword></ConnectionParams></ConnectionSettings>");
+        return password;
+    }
+
     public void Dispose() => Stop();
+
+    private static MultipartFormDataContent FileForm(string path)
+    {
+        return new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(path)), "file", Path.GetFileName(path) } };
+    }
 
     private string Send(HttpRequestMessage request)
     {
