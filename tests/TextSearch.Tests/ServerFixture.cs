@@ -55,16 +55,27 @@ public sealed class ServerFixture : IAsyncLifetime
         var pipeCommand = new PipeCommand { CommandName = command };
         foreach (var pair in args.Select(a => a.Split('=', 2)))
             pipeCommand.Args[pair[0]] = pair[1];
-        // The server makes its pipe anew after each answer; a client that came too early is reset.
+        return Pipe(pipe =>
+        {
+            var stream = new StreamString(pipe);
+            stream.SendCommand(JsonConvert.SerializeObject(pipeCommand));
+            return stream.ReadAnswer();
+        });
+    }
+
+    /// <summary>
+    /// Talks to the server's pipe. The server makes its pipe anew after each answer; a client that
+    /// came too early is reset and tries again.
+    /// </summary>
+    public string Pipe(Func<NamedPipeClientStream, string> talk)
+    {
         for (var attempt = 1; ; attempt++)
         {
             try
             {
                 using var pipe = new NamedPipeClientStream(".", PipeName.PIPE_NAME, PipeDirection.InOut);
                 pipe.Connect(30000);
-                var stream = new StreamString(pipe);
-                stream.SendCommand(JsonConvert.SerializeObject(pipeCommand));
-                return stream.ReadAnswer();
+                return talk(pipe);
             }
             catch (IOException) when (attempt < 10)
             {

@@ -1,3 +1,6 @@
+using System.Text;
+using Newtonsoft.Json;
+using TextSearch.Server.Pipe;
 using Xunit;
 
 namespace TextSearch.Tests;
@@ -56,6 +59,27 @@ public class ServerJobsTests
         Assert.Equal("Destination folder is not specified", _server.Pipe("--backup"));
         Assert.Equal(new NotSupportedException().Message, _server.Pipe("--backup", "destination=" + _server.Folder));
         Assert.Equal("No action on the command --unknown", _server.Pipe("--unknown"));
+    }
+
+    [Fact]
+    public void The_pipe_reads_a_command_that_comes_in_pieces_and_serves_on_after_a_client_that_leaves_midway()
+    {
+        var command = Encoding.Unicode.GetBytes(JsonConvert.SerializeObject(new PipeCommand { CommandName = "--version" }));
+        string Send(bool whole) => _server.Pipe(pipe =>
+        {
+            pipe.Write(new[] { (byte)(command.Length / 256), (byte)(command.Length % 256) });
+            pipe.Write(command, 0, 8);
+            pipe.Flush();
+            if (!whole)
+                return null;
+            Thread.Sleep(500);
+            pipe.Write(command, 8, command.Length - 8);
+            return new StreamString(pipe).ReadAnswer();
+        });
+
+        Assert.StartsWith("Pilot-TextSearch-Server version is: ", Send(true));
+        Send(false);
+        Assert.StartsWith("Pilot-TextSearch-Server version is: ", _server.Pipe("--version"));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
@@ -33,8 +34,14 @@ namespace TextSearch.Server.Pipe
             lock (_threadLock)
             {
                 if (_isWaitingResponse && _pipeStream != null) {
-                    _pipeStream.SendCommand(message);
-                    Logger.InfoFormat("Pipe send message");
+                    try {
+                        _pipeStream.SendCommand(message);
+                        Logger.InfoFormat("Pipe send message");
+                    }
+                    catch (IOException ex) {
+                        // A client that has gone away gets no answer; the pipe is still made anew.
+                        Logger.Error("Pipe send failed", ex);
+                    }
                 }
 
                 _isWaitingResponse = false;
@@ -66,13 +73,21 @@ namespace TextSearch.Server.Pipe
                 if (!pipeServer.IsConnected) {
                     return;
                 }
-                _pipeStream = new StreamString(pipeServer);
-                string command = _pipeStream.ReadAnswer();
-                
-                _pipeStreamSecurity.CheckPermissions(pipeServer);
-                PipeCommand newCommand = JsonConvert.DeserializeObject<PipeCommand>(command);
-                await _listener.ProcessCommand(newCommand);
-                pipeServer.EndWaitForConnection(iar);
+                try {
+                    _pipeStream = new StreamString(pipeServer);
+                    string command = _pipeStream.ReadAnswer();
+                    
+                    _pipeStreamSecurity.CheckPermissions(pipeServer);
+                    PipeCommand newCommand = JsonConvert.DeserializeObject<PipeCommand>(command);
+                    await _listener.ProcessCommand(newCommand);
+                    pipeServer.EndWaitForConnection(iar);
+                }
+                catch (Exception ex) {
+                    // A refused or unreadable command is answered with its error, and the pipe is
+                    // made anew for the next client.
+                    Logger.Error("Pipe command failed", ex);
+                    SendToAdminClient(ex.Message);
+                }
             }
         }
 

@@ -26,7 +26,7 @@ namespace TextSearch.Server.Pipe {
 
                 using (DirectoryEntry dirEntry = new DirectoryEntry("WinNT://" + Environment.MachineName)) {
                     string adminGroupName = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value;
-                    string truncatedAdminGroupName = adminGroupName.Substring(adminGroupName.LastIndexOf("\\", StringComparison.Ordinal));
+                    string truncatedAdminGroupName = adminGroupName.Substring(adminGroupName.LastIndexOf("\\", StringComparison.Ordinal) + 1);
                     
                     using (DirectoryEntry adminGroup = dirEntry.Children.Find(truncatedAdminGroupName, "group")) {
                         if (FindUserInGroup(adminGroup, userSid)) {
@@ -35,6 +35,12 @@ namespace TextSearch.Server.Pipe {
                     }
                 }
                     
+                throw new SecurityException("Admin permissions is required to execute command.");
+            }
+
+            // Elsewhere only the server's own user or root may send commands.
+            string clientUserName = pipeServer.GetImpersonationUserName();
+            if (clientUserName != Environment.UserName && clientUserName != "root") {
                 throw new SecurityException("Admin permissions is required to execute command.");
             }
         }

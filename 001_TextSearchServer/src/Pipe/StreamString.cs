@@ -16,8 +16,11 @@ namespace TextSearch.Server.Pipe {
             int len = 0;
             len = _ioStream.ReadByte() * 256;
             len += _ioStream.ReadByte();
+            if (len < 0) {
+                throw new EndOfStreamException();
+            }
             var inBuffer = new byte[len];
-            _ioStream.Read(inBuffer, 0, len);
+            _ioStream.ReadExactly(inBuffer, 0, len);
             return _streamEncoding.GetString(inBuffer);
         }
 
@@ -32,7 +35,7 @@ namespace TextSearch.Server.Pipe {
             _ioStream.Write(outBuffer, 0, len);
             _ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
     }
 }
