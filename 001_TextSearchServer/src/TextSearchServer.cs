@@ -36,6 +36,7 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
     /// whose id still matches clears it back to empty.
     /// </summary>
     private string _lastIndexingId = string.Empty;
+    private readonly object _lastIndexingIdLock = new object();
 
     public TextSearchServer(IConnectionLogger connectionLogger, ITextSearchDirectoryProvider directoryProvider, ISearchIndex searchIndex, IJobsQueueTracker jobsQueueTracker)
     {
@@ -92,9 +93,8 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
         // The id is the start time to the millisecond, so two calls within the same millisecond
         // get equal ids and the older run does not stop.
         var indexingId = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
-        // The lock is taken on the string the field holds at that moment. The field is then set to
-        // a new string, so later callers may lock a different object.
-        lock (_lastIndexingId)
+        // Every read and write of the id takes the same lock.
+        lock (_lastIndexingIdLock)
         {
             _lastIndexingId = indexingId;
         }
@@ -134,7 +134,7 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
         var checkInProcessInterval = TimeSpan.FromSeconds(1);
         while (objectsQueue.Any())
         {
-            lock (_lastIndexingId)
+            lock (_lastIndexingIdLock)
             {
                 if (!_lastIndexingId.Equals(indexingId))
                 {
@@ -224,7 +224,7 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
         _logger.Info($"{Environment.NewLine}{Environment.NewLine}{Environment.NewLine}=========================================================={Environment.NewLine}{Environment.NewLine}{Environment.NewLine}");
         // Only the run that is still the newest clears the id and the temp directory. A run that
         // has been overtaken leaves both to the newer one.
-        lock (_lastIndexingId)
+        lock (_lastIndexingIdLock)
         {
             if (indexingId.Equals(_lastIndexingId))
             {
