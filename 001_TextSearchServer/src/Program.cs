@@ -51,7 +51,7 @@ namespace TextSearch.Server
                 pipeService.StartAsync();
                 logger.Info("Pipe server started: " + PipeName.PIPE_NAME);
                 logger.Info("Web page started: " + string.Join(", ", app.Urls));
-                // The connection loop blocks its thread while the document server is down.
+                // While the document server is down the connection retries every 5 s.
                 Task.Run(() => client.Connect(ServerLicense.LICENSE_CODE));
             });
             app.Lifetime.ApplicationStopping.Register(() =>

@@ -72,9 +72,13 @@ namespace Pilot.Connection
                             _connectionListener.Faulted(ex);
                             break;
                         }
-                        // Blocks the calling thread for 5000 ms between attempts rather than
-                        // awaiting.
-                        Thread.Sleep(RECONNECT_TIMEOUT);
+                        // Waits 5000 ms between attempts without holding the calling thread, so
+                        // a caller such as ConnectionLost gets its thread and lock back.
+                        await Task.Delay(RECONNECT_TIMEOUT);
+                        // Forced offline while waiting: its owner has replaced or stopped it and
+                        // already disconnected it, so it must not report a disconnect again.
+                        if (_isForceDisconnected)
+                            break;
                         continue;
                     }
                     // Non-retryable failures stop the connection for good and reach the caller.

@@ -92,17 +92,20 @@ public class ConnectionTests : IDisposable
         var handler = new EventsChangesHandler(events, rules, new ConnectionLogger(), processor, false);
         handler.StartListen();
 
+        var broken = _standIn.Upload(Documents.Write(_folder, "broken.pdf", "broken"));
         var first = _standIn.Upload(Documents.Write(_folder, "first.pdf", "first"));
         var change = processor.Next();
         Assert.Equal((ChangeType.Created, first), (change.Item1, change.Item2.New.Id));
-        Eventually.True(() => events.GetMissedChanges().Count == 0);
+        // The change whose processing threw stays on the server.
+        bool OnlyBrokenLeft() => events.GetMissedChanges().Single().Item2.Single().Changes[0].New.Id == broken;
+        Eventually.True(OnlyBrokenLeft);
 
         var repeated = new DChangesetData { Changes = { new DChange { New = new DObject { Id = Guid.NewGuid() } } } };
         handler.NotifyChange(created.Id, repeated);
         handler.NotifyChange(created.Id, repeated);
         Assert.Equal(repeated.Changes[0].New.Id, processor.Next().Item2.New.Id);
         remoteApi.GetServerApi().Change(new DChangesetData { Changes = { new DChange { New = new DObject { Id = Guid.NewGuid(), TypeId = 1, ActualFileSnapshot = { Files = { new DFile { Name = "own.pdf" } } } } } } });
-        Eventually.True(() => events.GetMissedChanges().Count == 0);
+        Eventually.True(OnlyBrokenLeft);
         Assert.Empty(processor.Changes);
 
         _client.Disconnect();
@@ -110,6 +113,18 @@ public class ConnectionTests : IDisposable
         await _client.Connect(ServerLicense.LICENSE_CODE);
         new EventsChangesHandler(_connected.Next().GetEventsApi(), rules, new ConnectionLogger(), processor, false).StartListen();
         Assert.Equal(missed, processor.Next().Item2.New.Id);
+    }
+
+    [Fact]
+    public void Missed_changes_past_a_full_page_are_drained_too()
+    {
+        var rules = new RulesManager();
+        var events = new MissedChanges(rules.CreateRule(Guid.NewGuid(), ChangeType.Created, ".pdf").Id, 1001);
+        var processor = new ChangeProcessor();
+
+        new EventsChangesHandler(events, rules, new ConnectionLogger(), processor, false).StartListen();
+
+        Assert.Equal(1001, processor.Changes.Count);
     }
 
     private class Connected : IConnected
@@ -121,12 +136,47 @@ public class ConnectionTests : IDisposable
         public IRemoteApi Next() => _remoteApis.TryTake(out var remoteApi, TimeSpan.FromSeconds(30)) ? remoteApi : throw new TimeoutException();
     }
 
+    /// <summary>Missed changes under one rule, paged and accepted as the document server does.</summary>
+    private class MissedChanges : IRemoteEventsApi
+    {
+        private readonly Guid _ruleId;
+        private readonly List<DChangesetData> _missed;
+
+        public MissedChanges(Guid ruleId, int count)
+        {
+            _ruleId = ruleId;
+            _missed = Enumerable.Range(0, count).Select(_ => new DChangesetData { Changes = { new DChange { New = new DObject() } } }).ToList();
+        }
+
+        public List<Tuple<Guid, DChangesetData[]>> GetMissedChanges(int changesetsLimit)
+        {
+            lock (_missed)
+                return _missed.Take(changesetsLimit).GroupBy(_ => _ruleId).Select(g => Tuple.Create(g.Key, g.ToArray())).ToList();
+        }
+
+        public List<Tuple<Guid, DChangesetData[]>> GetMissedChanges() => GetMissedChanges(int.MaxValue);
+
+        public void AcceptChange(Guid changeId, Guid ruleId)
+        {
+            lock (_missed)
+                _missed.RemoveAll(c => c.Identity == changeId);
+        }
+
+        public void SubscribeChanges(IEnumerable<DRule> rules) { }
+
+        public void SetEventsListener(IRemoteEventsListener remoteEventsListener) { }
+
+        public void NotifyChange(Guid ruleId, DChangesetData change) { }
+    }
+
     private class ChangeProcessor : IChangeProcessor
     {
         public readonly BlockingCollection<(ChangeType, DChange)> Changes = new BlockingCollection<(ChangeType, DChange)>();
 
         public Task Process(ChangeType changeType, DChange change)
         {
+            if (change.New.ActualFileSnapshot.Files.Any(f => f.Name == "broken.pdf"))
+                throw new InvalidOperationException("The file cannot be processed");
             Changes.Add((changeType, change));
             return Task.CompletedTask;
         }

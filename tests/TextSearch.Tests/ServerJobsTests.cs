@@ -140,5 +140,14 @@ public class ServerJobsTests
         Eventually.True(() => _server.CountInLog("Success connection to database") > connections);
         Assert.Contains("Status: Online", _server.Pipe("--status"));
         Assert.Equal(new[] { id }, _server.Search("tapir"));
+
+        // A connect while the document server is down answers at once and keeps trying, and the
+        // retry left from the lost connection does not stop it.
+        _server.StandIn.Stop();
+        Eventually.True(() => _server.Pipe("--status").Contains("Status: Offline"));
+        Assert.StartsWith("Pilot-Server is not available", _server.Pipe("--connect", "url=" + _server.StandIn.DatabaseUrl, "login=admin", "password=secret"));
+        Thread.Sleep(6000);
+        _server.StandIn.Start();
+        Eventually.True(() => _server.Pipe("--status").Contains("Status: Online"));
     }
 }

@@ -67,10 +67,9 @@ namespace Pilot.Connection.Remote
                     writer.Close();
                 }
             }
-            catch (PilotServerException)
+            catch (Exception)
             {
-                // A partial file is removed only for server errors; other exceptions leave it on
-                // disk.
+                // A partial file is removed whatever the error, server or transfer.
                 if (File.Exists(filePath))
                     File.Delete(filePath);
 

@@ -78,13 +78,13 @@ namespace Pilot.Connection.Rules
             }
             catch (Exception e)
             {
-                _connectionLogger.Info(e.Message);
+                _connectionLogger.Error(e);
+                t = Task.FromException(e);
             }
             finally
             {
-                // Acknowledges only when that task ran to completion; failed processing leaves the
-                // change on the server. A thrown exception leaves the completed default task, so
-                // the change is still acknowledged.
+                // Acknowledges only when that task ran to completion; failed processing, thrown or
+                // not, leaves the change on the server.
                 t.ContinueWith((task) => _events.AcceptChange(data.Identity, ruleId),
                     TaskContinuationOptions.OnlyOnRanToCompletion);
             }
@@ -126,8 +126,9 @@ namespace Pilot.Connection.Rules
                     }
 
                     _connectionLogger.Info($"ProcessMissedChanges iteration - {iteration} complete.");
-                    // A short page means the queue is drained, which saves one extra request.
-                    if (missedChanges.Count < changesetsLimit)
+                    // A short page means the queue is drained, which saves one extra request. The
+                    // page is counted in changesets, not in the rules that group them.
+                    if (missedChanges.Sum(x => x.Item2.Length) < changesetsLimit)
                         break;
                     ++iteration;
                 }

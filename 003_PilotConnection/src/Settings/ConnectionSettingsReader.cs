@@ -23,7 +23,8 @@ namespace Pilot.Connection.Settings
         }
 
         /// <summary>
-        /// Returns null when the file does not exist; a malformed file makes Deserialize throw.
+        /// Returns null when the file does not exist; a malformed file makes Deserialize throw, and
+        /// the file is closed all the same.
         /// </summary>
         public ConnectionSettings Read()
         {
@@ -32,7 +33,7 @@ namespace Pilot.Connection.Settings
             var docPath = GetSettingsPath();
             if (File.Exists(docPath))
             {
-                var reader = new StreamReader(docPath);
+                using var reader = new StreamReader(docPath);
                 var settings = (ConnectionSettings)serializer.Deserialize(reader);
                 reader.Close();
                 return settings;
