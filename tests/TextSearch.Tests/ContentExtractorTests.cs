@@ -15,6 +15,7 @@ public class ContentExtractorTests
     [InlineData(".odt")]
     [InlineData(".pdf")]
     [InlineData(".xps")]
+    [InlineData(".xls")]
     public void Each_format_gives_its_text(string extension)
     {
         var path = Documents.Write(_folder, "sample" + extension, "Quarterly elephant report");
@@ -28,9 +29,10 @@ public class ContentExtractorTests
     [Fact]
     public void A_file_the_readers_cannot_open_gives_no_extract()
     {
-        var xls = Documents.Write(_folder, "sheet.xls", "not a workbook");
+        var xls = Documents.Write(_folder, "sheet.txt", "not a workbook");
         var brokenPdf = Path.ChangeExtension(xls, ".pdf");
         var brokenDocx = Path.ChangeExtension(xls, ".docx");
+        File.Move(xls, xls = Path.ChangeExtension(xls, ".xls"));
         File.WriteAllText(brokenPdf, "not a pdf");
         File.WriteAllText(brokenDocx, "not a document");
 

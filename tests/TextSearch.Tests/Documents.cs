@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Text;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using NPOI.HSSF.UserModel;
 using OpenMcdf;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -33,7 +34,17 @@ public static class Documents
                 WriteZip(path, "content.xml", "<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:text><text:p>" + text + "</text:p></office:text></office:body></office:document-content>");
                 break;
             case ".xps":
-                WriteZip(path, "Documents/1/Pages/1.fpage", "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"816\" Height=\"1056\"><Glyphs OriginX=\"10\" OriginY=\"20\" UnicodeString=\"" + text + "\" /></FixedPage>");
+                // Two runs, the first word and then the rest ending in a space, as runs of a page come.
+                var runs = text.Split(' ', 2);
+                WriteZip(path, "Documents/1/Pages/1.fpage", "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"816\" Height=\"1056\"><Glyphs OriginX=\"10\" OriginY=\"20\" UnicodeString=\"" + runs[0] + "\" /><Glyphs OriginX=\"60\" OriginY=\"20\" UnicodeString=\"" + runs[1] + " \" /></FixedPage>");
+                break;
+            case ".xls":
+                using (var workbook = new HSSFWorkbook())
+                using (var stream = File.Create(path))
+                {
+                    workbook.CreateSheet().CreateRow(0).CreateCell(0).SetCellValue(text);
+                    workbook.Write(stream);
+                }
                 break;
             case ".pdf":
                 var builder = new PdfDocumentBuilder();

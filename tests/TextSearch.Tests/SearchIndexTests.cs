@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Lucene.Net.Analysis.TokenAttributes;
+using Lucene.Net.Index;
 using Lucene.Net.Search;
 using TextSearch.Process;
 using TextSearch.Process.Index;
@@ -91,6 +92,12 @@ public class SearchIndexTests : IDisposable
     [Fact]
     public void Written_documents_are_committed_and_their_downloaded_files_removed()
     {
+        // The eleventh write removes the files at once, and commits what they gave first.
+        var first = Enumerable.Range(0, 11).Select(_ => Add("early words")).ToArray()[0];
+        Assert.False(File.Exists(Path.Combine(_folder, first + ".txt")));
+        using (var reader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(Path.Combine(_folder, "index"))))
+            Assert.Equal(11, reader.NumDocs);
+
         var id = Add("committed words");
         var path = Path.Combine(_folder, id + ".txt");
 

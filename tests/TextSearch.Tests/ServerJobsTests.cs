@@ -90,6 +90,8 @@ public class ServerJobsTests
         var deleted = _server.StandIn.Upload(Documents.Write(_server.Folder, "deleted.txt", "vulture"));
         _server.StandIn.Delete(deleted);
         _server.StandIn.Upload(Documents.Write(_server.Folder, "sheet.xls", "heron"));
+        File.WriteAllText(Path.Combine(_server.Folder, "broken.xls"), "egret");
+        _server.StandIn.Upload(Path.Combine(_server.Folder, "broken.xls"));
         _server.StandIn.Upload(Documents.Write(_server.Folder, "data.bin", "ibis"));
         var finished = _server.CountInLog("Indexing finished");
 
@@ -101,9 +103,9 @@ public class ServerJobsTests
             Assert.Single(_server.Search(word));
         Assert.Empty(_server.Search("ostrich"));
         Assert.Empty(_server.Search("vulture"));
-        Assert.Empty(_server.Search("heron"));
-        Assert.Contains("total documents processed: 9", summary);
-        Assert.Contains("succeeded: 7", summary);
+        Assert.Single(_server.Search("heron"));
+        Assert.Contains("total documents processed: 10", summary);
+        Assert.Contains("succeeded: 8", summary);
         Assert.Contains("failed: 2", summary);
         Assert.Contains("Failed to index 2 documents", summary);
         Assert.Contains("lost: 0", summary);

@@ -45,11 +45,12 @@ namespace TextSearch.Process.Analyzer
                 // stemmed.
                 RestoreState(_capturedState);
 
-                // Offsets are indices into the original term's buffer.
+                // Offsets are indices into the original term's buffer; the part's offsets in the
+                // text add the term's own start.
                 var subsequence = _termAtt.Subsequence(offset.Start, offset.End - offset.Start);
 
                 _termAtt.SetEmpty().Append(subsequence);
-                _offsetAtt.SetOffset(offset.Start, offset.End);
+                _offsetAtt.SetOffset(_offsetAtt.StartOffset + offset.Start, _offsetAtt.StartOffset + offset.End);
                 _posIncrementAtt.PositionIncrement = !_samePosition ? 1 : 0;
                 _samePosition = false;
                 return true;

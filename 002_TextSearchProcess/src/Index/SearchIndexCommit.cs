@@ -61,8 +61,9 @@ namespace TextSearch.Process.Index
                 lock (_locker)
                 {
                     _modelsToClean.Enqueue(model);
+                    // Past the limit the pending changes are committed before the files go.
                     if (_modelsToClean.Count > MAX_FILES_TO_KEEP_BEFORE_CLEAN)
-                        CleanupModels();
+                        Commit();
                 }
             }
         }

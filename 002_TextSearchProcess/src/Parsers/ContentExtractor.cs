@@ -18,7 +18,7 @@ namespace TextSearch.Process.Parsers
 			{
 				{SupportedFiles.DOC_FILE_EXTENSION, new RichDocumentParser()},
 				{SupportedFiles.DOCX_FILE_EXTENSION, new RichDocumentParser()},
-				{SupportedFiles.XLS_FILE_EXTENSION, new RichDocumentParser()},
+				{SupportedFiles.XLS_FILE_EXTENSION, new SpreadsheetDocumentParser()},
 				{SupportedFiles.ODT_FILE_EXTENSION, new RichDocumentParser()},
 				{SupportedFiles.RTF_FILE_EXTENSION, new RichDocumentParser()},
 				{SupportedFiles.TXT_FILE_EXTENSION, new RichDocumentParser()},

@@ -13,8 +13,8 @@ namespace TextSearch.Process.Parsers
         /// <param name="ext">File extention</param>
         public Extract Parse(string fileName, string ext)
         {
-            // One parser handles .doc, .docx, .xls, .odt, .rtf and .txt, and unlike the PDF and
-            // XPS parsers it does not check ext.
+            // One parser handles .doc, .docx, .odt, .rtf and .txt, and unlike the PDF and XPS
+            // parsers it does not check ext.
             using (var processor = new RichEditDocumentServer())
             {
                 var fileInfo = new FileInfo(fileName);

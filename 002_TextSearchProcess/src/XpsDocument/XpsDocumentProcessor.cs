@@ -69,9 +69,9 @@ public class XpsDocumentProcessor
         var unicodeString = reader.GetAttribute(XpsConstants.GLYPH_TEXT_ATTRIBUTE);
         if (string.IsNullOrWhiteSpace(unicodeString)) return;
 
-        // A space goes before each run unless the run itself ends with a space, so adjacent runs
+        // A space goes before each run unless the run itself starts with one, so adjacent runs
         // do not merge into one word.
-        if (!unicodeString.EndsWith(" "))
+        if (!unicodeString.StartsWith(" "))
         {
             writer.Write(" ");
         }
