@@ -50,8 +50,11 @@ namespace Pilot.Connection.Rules
             {
 
                 // The set only grows, so any changeset seen before is ignored for the lifetime of
-                // this object.
-                var newEntry = _processedChangesets.Add(data.Identity);
+                // this object. Live changes and the drain of the missed queue add to it from two
+                // threads, so each add takes the set's lock.
+                bool newEntry;
+                lock (_processedChangesets)
+                    newEntry = _processedChangesets.Add(data.Identity);
 
                 if (!newEntry)
                 {
