@@ -29,12 +29,13 @@ namespace Pilot.Connection.Remote
         }
 
         /// <summary>
-        /// Registering a name again replaces the earlier callback.
+        /// Registering a name again replaces the earlier callback. The callback is in place before
+        /// the server is told, so a request that comes at once is not dropped.
         /// </summary>
         public void RegisterCommand(string commandName, CommandRequestedDelegate callback)
         {
-            _serverCommandApi.RegisterCommandHandler(commandName);
             _commandByNameListeners[commandName] = callback;
+            _serverCommandApi.RegisterCommandHandler(commandName);
         }
 
         public void RegisterCommandHandler<T>(T handler)
