@@ -56,7 +56,7 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
         _remoteApiListener = new RemoteApiListener();
         
         remoteApi.SetRemoteApiListener(_remoteApiListener);
-        var eventVectorApi = remoteApi.GetEventsApi();
+        var eventsApi = remoteApi.GetEventsApi();
         
         var rulesManager = new TextSearchRulesManager();
         _serverApi = remoteApi.GetServerApi();
@@ -70,12 +70,11 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
         var fileLoader = new Pilot.Connection.Remote.FileLoader(_fileArchiveApi, _directoryProvider);
 
         var databaseDirectory = _directoryProvider.GetDatabaseDirectory();
-        var booleanButNotSure = false;
-        _searchIndex.Init(databaseDirectory, booleanButNotSure);
+        _searchIndex.Init(databaseDirectory, fixIndex: false);
 
         _changeProcessor = new ChangeProcessor(fileLoader, _directoryProvider, _jobsQueueTracker);
         
-        var eventsHandler = new EventsChangesHandler(eventVectorApi, rulesManager, _connectionLogger, _changeProcessor, false);
+        var eventsHandler = new EventsChangesHandler(eventsApi, rulesManager, _connectionLogger, _changeProcessor, false);
         eventsHandler.StartListen();
 
         var commandsHandler = new CommandsHandler(remoteApi.GetRemoteCommandsApi(), _searchIndex);
@@ -179,17 +178,17 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
             Thread.Sleep(checkInProcessInterval);
         }
         
-        var inProcessCount2 = _jobsQueueTracker.GetJobsInProcessCount();
-        var finishCryingInterval = TimeSpan.FromSeconds(3);
+        var jobsInProcessCount = _jobsQueueTracker.GetJobsInProcessCount();
+        var finishCheckInterval = TimeSpan.FromSeconds(3);
         // Waits until the tracker reports no jobs in process, logging the queue state every three
         // seconds. The cancellation id is not checked in this wait.
-        while (inProcessCount2 > 0)
+        while (jobsInProcessCount > 0)
         {
-            _logger.Info($"{Environment.NewLine}{Environment.NewLine}Finishing indexing [id:{indexingId}] ({inProcessCount2} documents left){Environment.NewLine}{Environment.NewLine}");
-            inProcessCount2 = _jobsQueueTracker.GetJobsInProcessCount();
-            var state2 = _jobsQueueTracker.GetCurrentState();
-            PrintQueueState(allObjectIdsQueued, state2);
-            Thread.Sleep(finishCryingInterval);
+            _logger.Info($"{Environment.NewLine}{Environment.NewLine}Finishing indexing [id:{indexingId}] ({jobsInProcessCount} documents left){Environment.NewLine}{Environment.NewLine}");
+            jobsInProcessCount = _jobsQueueTracker.GetJobsInProcessCount();
+            var currentState = _jobsQueueTracker.GetCurrentState();
+            PrintQueueState(allObjectIdsQueued, currentState);
+            Thread.Sleep(finishCheckInterval);
         }
 
         var state = _jobsQueueTracker.GetCurrentState();
@@ -243,25 +242,25 @@ public class TextSearchServer : IConnected, ITextSearchServer, IDisposable
     private void PrintQueueState(string[] allIds, QueueState state)
     {
         _logger.Debug($"{Environment.NewLine}Indexing queue state:");
-        _logger.Debug($"{"Pending"} [{state.Pending.Count}]:");
+        _logger.Debug($"Pending [{state.Pending.Count}]:");
         foreach (var x in state.Pending)
         {
             _logger.Debug( x);
         }
         _logger.Debug(string.Empty);
         
-        _logger.Debug($"{"InProcess"} [{state.InProcess.Count}]:");
+        _logger.Debug($"InProcess [{state.InProcess.Count}]:");
         foreach (var x in state.InProcess)
         {
             _logger.Debug(x);
         }
         _logger.Debug(string.Empty);
         
-        _logger.Debug($"{"Done"} [{state.Done.Count}]:");
+        _logger.Debug($"Done [{state.Done.Count}]:");
         _logger.Debug(string.Empty);
         
         
-        _logger.Debug($"{"Failed"} [{state.Failed.Count}]:");
+        _logger.Debug($"Failed [{state.Failed.Count}]:");
         foreach (var x in state.Failed)
         {
             _logger.Debug(x);

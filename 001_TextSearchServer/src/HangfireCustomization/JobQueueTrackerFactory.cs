@@ -7,7 +7,7 @@ namespace TextSearch.Server.HangfireCustomization
     public static class JobQueueTrackerFactory
     {
         private static readonly Dictionary<string, IJobsQueueTracker> Instances = new Dictionary<string, IJobsQueueTracker>() {
-            { HangfireHelper.SEARCH_INDEX_JOBS_TRACKER, new HangfireTextSearchJobsesQueueTracker() }
+            { HangfireHelper.SEARCH_INDEX_JOBS_TRACKER, new HangfireTextSearchJobsQueueTracker() }
         };
 
         public static IJobsQueueTracker GetInstance(string trackerId) {

@@ -60,7 +60,7 @@ namespace TextSearch.Server.Pipe
         private Task StartAsync() {
             return Task.Factory.StartNew(() => {
                 Logger.InfoFormat("Pipe server start");
-                _pipe = CreatePipeSerer();
+                _pipe = CreatePipeServer();
                 Logger.InfoFormat("Pipe server wait connection");
                 _pipe.BeginWaitForConnection(WaitForConnectionCallBack, _pipe);
             });
@@ -91,7 +91,7 @@ namespace TextSearch.Server.Pipe
             }
         }
 
-        private NamedPipeServerStream CreatePipeSerer() {
+        private NamedPipeServerStream CreatePipeServer() {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
                 PipeSecurity pipeSecurity = new PipeSecurity();
                 pipeSecurity.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));

@@ -5,7 +5,7 @@ using TextSearch.Server.Abstractions;
 
 namespace TextSearch.Server.HangfireCustomization
 {
-    public class HangfireTextSearchJobsesQueueTracker : IJobsQueueTracker
+    public class HangfireTextSearchJobsQueueTracker : IJobsQueueTracker
     {
         private static readonly QueueState State = new QueueState();
 
