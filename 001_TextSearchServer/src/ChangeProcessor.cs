@@ -56,7 +56,7 @@ namespace TextSearch.Server
                     {
                         ChangeJobStatusToFailed(document, changeType);
                         return;
-                    };
+                    }
                     // Hangfire serializes the model into the stored job, so the downloaded file
                     // path must still exist when the job runs.
                     BackgroundJob.Enqueue<ISearchIndexJobRunner>(x => x.AddSearchIndexDocument(modelAdd));
@@ -67,7 +67,7 @@ namespace TextSearch.Server
                     {
                         ChangeJobStatusToFailed(document, changeType);
                         return;
-                    };
+                    }
                     BackgroundJob.Enqueue<ISearchIndexJobRunner>(x => x.UpdateSearchIndexDocument(modelEdit));
                     break;
                 case ChangeType.Deleted:
@@ -78,7 +78,7 @@ namespace TextSearch.Server
                     {
                         ChangeJobStatusToFailed(document, changeType);
                         return;
-                    };
+                    }
                     BackgroundJob.Enqueue<ISearchIndexJobRunner>(x => x.DeleteSearchIndexDocument(modelDelete));
                     break;
                 default:

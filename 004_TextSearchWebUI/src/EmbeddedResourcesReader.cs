@@ -23,8 +23,7 @@ namespace TextSearch.WebUI
         {
             var executingAssembly = Assembly.GetExecutingAssembly();
             var resourceName = $"{executingAssembly.GetName().Name}.wwwroot.{name}";
-            var stream = executingAssembly.GetManifestResourceStream(resourceName);
-            return stream;
+            return executingAssembly.GetManifestResourceStream(resourceName);
         }
     }
 }

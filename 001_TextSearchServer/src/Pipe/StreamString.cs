@@ -28,7 +28,7 @@ namespace TextSearch.Server.Pipe {
             byte[] outBuffer = _streamEncoding.GetBytes(outString);
             var len = outBuffer.Length;
             if (len > UInt16.MaxValue) {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             _ioStream.WriteByte((byte)(len / 256));
             _ioStream.WriteByte((byte)(len & 255));

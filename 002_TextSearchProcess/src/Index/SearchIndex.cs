@@ -42,15 +42,13 @@ namespace TextSearch.Process.Index
         /// </summary>
         public static Lucene.Net.Analysis.Analyzer CreateAnalyzer()
         {
-            var wrapper = new PerFieldAnalyzerWrapper(
+            return new PerFieldAnalyzerWrapper(
                 new EnRuAnalyzer(),
                 new Dictionary<string, Lucene.Net.Analysis.Analyzer>
                 {
                     { FieldNames.ObjectId, new KeywordAnalyzer() },
                     { FieldNames.Context, new KeywordAnalyzer() }
                 });
-
-            return wrapper;
         }
 
         public void Init(string indexDirectory, bool fixIndex=false)
@@ -137,7 +135,7 @@ namespace TextSearch.Process.Index
                     hashSet.Add(new Guid(document.Get(FieldNames.ObjectId)));
                 }
 
-                return new SearchResult(hashSet, (int) docs.TotalHits);
+                return new SearchResult(hashSet, docs.TotalHits);
             }
             finally
             {

@@ -40,8 +40,7 @@ namespace TextSearch.WebUI.Dispatchers
                 Formatting = Formatting.Indented
             };
 
-            var result = JsonConvert.SerializeObject(connectionData, settings);
-            return result;
+            return JsonConvert.SerializeObject(connectionData, settings);
         }
         
         private class ConnectionData

@@ -20,8 +20,7 @@ namespace TextSearch.WebUI.Middleware
             var path = httpContext.Request.Path.Value;
             var dispatcher = _routeCollection.FindDispatcher(path);
             
-            var result = dispatcher == null ? _next(httpContext) : dispatcher.Dispatch(httpContext);
-            return result;
+            return dispatcher == null ? _next(httpContext) : dispatcher.Dispatch(httpContext);
         }
     }
 }
