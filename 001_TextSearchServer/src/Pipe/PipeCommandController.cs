@@ -41,24 +41,24 @@ internal class PipeCommandController : IPipeCommandController, IDisposable
         {
             switch (command.CommandName)
             {
-                case "--connect":
-                case "-c":
+                case PipeCommandNames.CONNECT_COMMAND:
+                case PipeCommandNames.SHORT_CONNECT_COMMAND:
                     await RunConnectCommand(command);
                     break;
-                case "-b":
-                case "--backup":
+                case PipeCommandNames.SHORT_BACKUP_COMMAND:
+                case PipeCommandNames.BACKUP_COMMAND:
                     RunBackupCommand(command);
                     break;
-                case "-i":
-                case "--index":
+                case PipeCommandNames.SHORT_INDEX_COMMAND:
+                case PipeCommandNames.INDEX_COMMAND:
                     RunIndexCommand(command);
                     break;
-                case "--version":
-                case "-v":
+                case PipeCommandNames.VERSION_COMMAND:
+                case PipeCommandNames.SHORT_VERSION_COMMAND:
                     RunVersionCommand(command);
                     break;
-                case "-s":
-                case "--status":
+                case PipeCommandNames.SHORT_STATUS_COMMAND:
+                case PipeCommandNames.STATUS_COMMAND:
                     RunStatusCommand(command);
                     break;
                 default:
@@ -114,7 +114,7 @@ internal class PipeCommandController : IPipeCommandController, IDisposable
     private void RunVersionCommand(PipeCommand command)
     {
         var version = Assembly.GetExecutingAssembly().GetName().Version;
-        _pipeServer.SendToAdminClient($"Pilot-TextSearch-Server version is: {version}");
+        _pipeServer.SendToAdminClient($"{ServerFriendlyName.SERVER_FRIENDLY_NAME} version is: {version}");
     }
 
     private void RunIndexCommand(PipeCommand command)

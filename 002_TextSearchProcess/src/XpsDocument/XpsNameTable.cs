@@ -25,9 +25,9 @@ class XpsNameTable : NameTable
 
     public void Init()
     {
-        _fixedPage = Add("FixedPage");
-        _path = Add("Path");
-        _glyphs = Add("Glyphs");
+        _fixedPage = Add(XpsConstants.FIXED_PAGE);
+        _path = Add(XpsConstants.PATH);
+        _glyphs = Add(XpsConstants.GLYPHS);
         _canvas = Add("Canvas");
         _matrixTransform = Add("MatrixTransform");
         _canvasRenderTransform = Add("Canvas.RenderTransform");

@@ -14,7 +14,7 @@ namespace Pilot.Connection.Settings.UpdateScripts
         {
             var element = configurationXmlDocument.DocumentElement;
             // Searches the whole document, not just children of the root.
-            if (element.SelectSingleNode("//Version") == null)
+            if (element.SelectSingleNode(ConfigurationUpdater.xPathVersion) == null)
             {
                 XmlElement attrElement = configurationXmlDocument.CreateElement("Version");
                 attrElement.InnerText = "1";
